@@ -799,7 +799,7 @@ namespace Pelvevel.Diff.Collector
 						}
 
 					// Undocumented
-					if ((val & 8) == 16)
+					if ((val & 8) == 8)
 						{
 						result += "ServerConfigAutoPWSync, ";
 						searchKeywords = searchKeywords + "ServerConfigAutoPWSync ";

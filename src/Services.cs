@@ -99,7 +99,7 @@ namespace Pelvevel.Diff.Collector
             AddServicesData(theServices, serviceDataNode, traceLogger);
         }
 
-        private void AddServicesData(ServiceController[] theServices, XmlElement serviceDataNode, ILoggable traceLogger)
+        protected void AddServicesData(ServiceController[] theServices, XmlElement serviceDataNode, ILoggable traceLogger)
         {
             // appending each service's data to the report node
             foreach (ServiceController aService in theServices)
