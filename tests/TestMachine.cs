@@ -46,6 +46,14 @@ namespace Pelvevel.Diff.Collector.Tests
 			return Registry.LocalMachine.CreateSubKey(path);
 		}
 
+		/// <summary>
+		/// Turns one of the collector's SpecialSettings on.
+		/// </summary>
+		public void TurnOn(string settingName)
+		{
+			Hklm(Pelvevel.Diff.Util.SpecialSettings.kSettingsKey).SetValue(settingName, 1);
+		}
+
 		public string WriteFile(string relativePath, string text)
 		{
 			string path = Path.Combine(Windows, relativePath);
