@@ -19,6 +19,7 @@ namespace Pelvevel.Diff.Collector.Tests
 	/// </summary>
 	public sealed class TestMachine : ILoggable, IProgressStatus, IDisposable
 	{
+		public const string kKeyIESettings = @"Software\Microsoft\Windows\CurrentVersion\Internet Settings";
 		public readonly string Windows;
 		public readonly string SnapshotFolder;
 		public readonly List<string> Logs = new List<string>();
@@ -63,6 +64,18 @@ namespace Pelvevel.Diff.Collector.Tests
 		}
 
 		/// <summary>
+		/// Writes FileSections.xml or RegistrySections.xml into the ..\data folder beside the
+		/// collector, which the File and Registry categories read before the shipped copy.
+		/// </summary>
+		public void WriteSections(string fileName, string xml)
+		{
+			Directory.CreateDirectory(DataFolder);
+			File.WriteAllText(Path.Combine(DataFolder, fileName), xml);
+		}
+
+		private static readonly string DataFolder = Path.Combine(Path.GetDirectoryName(Pelvevel.Diff.Util.FileUtil.GetExeDirectory()), "data");
+
+		/// <summary>
 		/// Takes a snapshot through SnapshotAPI as a caller does and loads it.
 		/// </summary>
 		public XmlDocument TakeSnapshot(params string[] disabledPlugins)
@@ -99,6 +112,10 @@ namespace Pelvevel.Diff.Collector.Tests
 		{
 			ClearRegistry();
 			Directory.Delete(Path.GetDirectoryName(Windows), true);
+			if (Directory.Exists(DataFolder))
+			{
+				Directory.Delete(DataFolder, true);
+			}
 		}
 
 		private static void ClearRegistry()
@@ -106,6 +123,8 @@ namespace Pelvevel.Diff.Collector.Tests
 			Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
 			Registry.LocalMachine.DeleteSubKeyTree("SYSTEM", false);
 			Registry.ClassesRoot.DeleteSubKeyTree("CLSID", false);
+			Registry.ClassesRoot.DeleteSubKeyTree(".sample", false);
+			Registry.CurrentUser.DeleteSubKeyTree(kKeyIESettings, false);
 		}
 	}
 }
