@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using Xunit;
+using static Pelvevel.Diff.Collector.Tests.TestMachine;
 
 namespace Pelvevel.Diff.Collector.Tests
 {
@@ -22,13 +23,6 @@ namespace Pelvevel.Diff.Collector.Tests
 		{
 			machine.WriteFile(Path.Combine("System32", "inetsrv", "MetaBase.xml"),
 				"<?xml version=\"1.0\"?>\n<configuration xmlns=\"urn:microsoft-catalog:XML_Metabase_V64_0\">\n<MBProperty>\n" + entries + "</MBProperty>\n</configuration>\n");
-		}
-
-		private static string Text(XmlNode node, string xpath)
-		{
-			XmlNode found = node.SelectSingleNode(xpath);
-			Assert.True(found != null, xpath + " in " + node.OuterXml);
-			return found.InnerText;
 		}
 
 		[Fact]

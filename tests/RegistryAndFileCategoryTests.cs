@@ -4,6 +4,7 @@ using System.Linq;
 using System.Xml;
 using Microsoft.Win32;
 using Xunit;
+using static Pelvevel.Diff.Collector.Tests.TestMachine;
 
 namespace Pelvevel.Diff.Collector.Tests
 {
@@ -12,13 +13,6 @@ namespace Pelvevel.Diff.Collector.Tests
 	/// </summary>
 	public class RegistryAndFileCategoryTests
 	{
-		private static string Text(XmlElement category, string xpath)
-		{
-			XmlNode node = category.SelectSingleNode(xpath);
-			Assert.True(node != null, xpath + " in " + category.OuterXml);
-			return node.InnerText;
-		}
-
 		[Fact]
 		public void SystemInfoListsOsDotNetGacJavaAndEnvironment()
 		{

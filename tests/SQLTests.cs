@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml;
 using Microsoft.Win32;
 using Xunit;
+using static Pelvevel.Diff.Collector.Tests.TestMachine;
 
 namespace Pelvevel.Diff.Collector.Tests
 {
@@ -43,13 +44,6 @@ namespace Pelvevel.Diff.Collector.Tests
 			RegistryKey instances = machine.Hklm(@"SOFTWARE\Microsoft\Microsoft SQL Server");
 			instances.SetValue("InstalledInstances", new[] { "MSSQLSERVER", "SALES", "SQLEXPRESS" });
 			instances.CreateSubKey(@"SQLEXPRESS\MSSQLServer\CurrentVersion").SetValue("CurrentVersion", "9.00.3042.00");
-		}
-
-		private static string Text(XmlNode node, string xpath)
-		{
-			XmlNode found = node.SelectSingleNode(xpath);
-			Assert.True(found != null, xpath + " in " + node.OuterXml);
-			return found.InnerText;
 		}
 
 		[Fact]

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Xml;
 using Microsoft.Win32;
 using Xunit;
+using static Pelvevel.Diff.Collector.Tests.TestMachine;
 
 namespace Pelvevel.Diff.Collector.Tests
 {
@@ -25,11 +26,6 @@ namespace Pelvevel.Diff.Collector.Tests
 				service.SetValue("ImagePath", imagePath);
 			}
 			return service;
-		}
-
-		private static string Text(XmlNode node, string xpath)
-		{
-			return node.SelectSingleNode(xpath).InnerText;
 		}
 
 		[Fact]

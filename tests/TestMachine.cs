@@ -103,6 +103,16 @@ namespace Pelvevel.Diff.Collector.Tests
 			return category;
 		}
 
+		/// <summary>
+		/// The text of the node at xpath; the test fails, showing node, if there is none.
+		/// </summary>
+		public static string Text(XmlNode node, string xpath)
+		{
+			XmlNode found = node.SelectSingleNode(xpath);
+			Assert.True(found != null, xpath + " in " + node.OuterXml);
+			return found.InnerText;
+		}
+
 		public void Log(string message) { Logs.Add(message); }
 		public void LogError(string message) { Errors.Add(message); }
 		public void UpdateStatus(string newStatus) { lock (Statuses) Statuses.Add(newStatus); }
