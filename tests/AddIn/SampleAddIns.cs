@@ -1,4 +1,4 @@
-// Source of the test add-in: TestAddIns compiles it into a plugins folder at run time.
+// Source of the test add-ins: EngineTests compiles it into a plugins folder at run time.
 using System.Xml;
 using Pelvevel.Diff.LoggableInterface;
 using Pelvevel.Diff.PluginInterface;
@@ -6,29 +6,36 @@ using Pelvevel.Diff.PluginUtil;
 
 namespace SampleAddIns
 {
-	public class ZetaAddIn : IPluggableDataExtractor
+	/// <summary>
+	/// Writes its data through the writer, which the collector drives through the element.
+	/// </summary>
+	public class ZetaAddIn : AbstractDataExtractorPluginWithWriter
 	{
-		public virtual string CategoryName { get { return "Zeta AddIn"; } }
-		public string CategoryDescription { get { return "An add-in"; } }
-		public PluginSchemaVersion PluginVersion { get { return new PluginSchemaVersion(1, 2); } }
-		public void Load() {}
-		public void Unload() {}
+		public override string CategoryName { get { return "Zeta AddIn"; } }
+		public override string CategoryDescription { get { return "An add-in"; } }
+		public override PluginSchemaVersion PluginVersion { get { return new PluginSchemaVersion(1, 2); } }
 
-		public virtual void GetData(XmlElement pluginStartNode, IPluginProgressStatus interestedParty, ILoggable traceLogger)
+		protected override void AddAllData(XmlTextWriter writer, IPluginProgressStatus interestedParty, ILoggable traceLogger)
 		{
 			interestedParty.UpdateStatus("zeta");
-			PluginHelper.AppendStringData("Answer", "42", PluginHelper.AppendSubCategoryNode("Settings", pluginStartNode));
+			PluginHelper.StartSubCategoryNode("Settings", writer);
+			PluginHelper.AppendStringData("Answer", "42", writer);
+			PluginHelper.EndSubCategoryNode(writer);
 		}
 	}
 
 	/// <summary>
 	/// Writes an element the data schema doesn't know.
 	/// </summary>
-	public class AlphaAddIn : ZetaAddIn
+	public class AlphaAddIn : IPluggableDataExtractor
 	{
-		public override string CategoryName { get { return "alpha AddIn"; } }
+		public string CategoryName { get { return "alpha AddIn"; } }
+		public string CategoryDescription { get { return null; } }
+		public PluginSchemaVersion PluginVersion { get { return new PluginSchemaVersion(1, 0); } }
+		public void Load() {}
+		public void Unload() {}
 
-		public override void GetData(XmlElement pluginStartNode, IPluginProgressStatus interestedParty, ILoggable traceLogger)
+		public void GetData(XmlElement pluginStartNode, IPluginProgressStatus interestedParty, ILoggable traceLogger)
 		{
 			pluginStartNode.AppendChild(pluginStartNode.OwnerDocument.CreateElement("unknown"));
 		}
