@@ -176,6 +176,22 @@ namespace Pelvevel.Diff.Collector.Tests
 		}
 
 		[Fact]
+		public void ValidationKeepsTheStartupItemsIniSections()
+		{
+			using (TestMachine machine = new TestMachine())
+			{
+				machine.WriteFile("Win.Ini", "[windows]\nload=app.exe\nrun=\n[Desktop]\nWallpaper=none\n");
+				machine.TurnOn("ValidatePluginData");
+
+				XmlElement startup = TestMachine.Category(machine.TakeSnapshot(), "Startup Items");
+				Assert.Equal("", startup.GetAttribute("error"));
+				XmlElement ini = (XmlElement)startup.SelectSingleNode("c[@n='Win.Ini']");
+				Assert.Equal("2 items", ((XmlElement)ini.SelectSingleNode("c[@n='windows']")).GetAttribute("missing"));
+				Assert.Equal("none", TestMachine.Text(ini, "c[@n='Desktop']/s[@n='Wallpaper']"));
+			}
+		}
+
+		[Fact]
 		public void TheTempWriterKeepsAFailingWriterPluginsPartOut()
 		{
 			using (TestMachine machine = new TestMachine())
