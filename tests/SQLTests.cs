@@ -10,8 +10,9 @@ using static Pelvevel.Diff.Collector.Tests.TestMachine;
 namespace Pelvevel.Diff.Collector.Tests
 {
 	/// <summary>
-	/// The SQL Server category; the default instance's master database is the stand-in that
-	/// stubs/sqlserver/start runs, answering from the data file SQLSERVER_STANDIN_DATA names.
+	/// The SQL Server category; the master database of the default instance and of the named
+	/// instance SALES is the stand-in that stubs/sqlserver/start runs, answering from the data
+	/// file SQLSERVER_STANDIN_DATA names.
 	/// </summary>
 	public class SQLTests
 	{
@@ -19,7 +20,7 @@ namespace Pelvevel.Diff.Collector.Tests
 		{
 			string dataFile = Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_DATA");
 			Assert.True(dataFile != null, "Start the SQL Server stand-in first: . stubs/sqlserver/start");
-			File.WriteAllText(dataFile, "{\"version\": [9, 0, 1399], \"logins\": [" + logins + "], \"tables\": {" +
+			File.WriteAllText(dataFile, "{\"version\": [9, 0, 1399], \"instances\": [\"SALES\"], \"logins\": [" + logins + "], \"tables\": {" +
 				"\"syscurconfigs\": [[1, \"Show advanced options\"], [2147483647, \"Maximum size of server memory (MB)\"]]," +
 				"\"sysconfigures\": [[0, \"Show advanced options\"]]}}");
 			SqlConnection.ClearAllPools();
@@ -92,6 +93,29 @@ namespace Pelvevel.Diff.Collector.Tests
 				Assert.Null(sql.SelectSingleNode("c[@n='MSSQLSERVER']/c[@n='Master DB']/c"));
 				Assert.Equal("9.00.1399.06", Text(sql, "c[@n='MSSQLSERVER']/s[@n='CurrentVersion']"));
 				Assert.Equal("", sql.GetAttribute("error"));
+			}
+		}
+
+		[Fact]
+		public void ARunningNamedInstanceIsFoundThroughTheBrowserAndAnUnknownOneEndsTheCategory()
+		{
+			using (TestMachine machine = new TestMachine())
+			{
+				ServicesTests.AddService(machine, "MSSQL$SALES", 0x10, 2, null);
+				RegistryKey instances = machine.Hklm(@"SOFTWARE\Microsoft\Microsoft SQL Server");
+				instances.SetValue("InstalledInstances", new[] { "SALES" });
+				WriteMasterData("\"" + Environment.UserName + "\"");
+
+				XmlElement sql = TestMachine.Category(machine.TakeSnapshot(), "SQL Server");
+				Assert.Equal("09.00.1399", Text(sql, "c[@n='SALES']/c[@n='Master DB']/s[@n='ServerVersion']"));
+				Assert.Equal("1", Text(sql, "c[@n='SALES']/c[@n='Master DB']/c[@n='syscurconfigs']/s[@n='Show advanced options']"));
+
+				ServicesTests.AddService(machine, "MSSQL$HR", 0x10, 2, null);
+				instances.SetValue("InstalledInstances", new[] { "SALES", "HR" });
+				sql = TestMachine.Category(machine.TakeSnapshot(), "SQL Server");
+				Assert.StartsWith("No data was collected for this category: ", sql.GetAttribute("error"));
+				Assert.Equal(0, sql.ChildNodes.Count);
+				Assert.Contains(machine.Errors, e => e.Contains("System.Data.SqlClient.SqlException"));
 			}
 		}
 

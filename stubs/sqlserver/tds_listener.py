@@ -1,11 +1,14 @@
 #!/usr/bin/python3
-"""Stand-in for SQL Server's default instance: a small TDS listener on 127.0.0.1:1433.
+"""Stand-in for SQL Server's default instance and the named instances its data file lists: a small
+TDS listener on port 1433 of every local address, and the SQL Server Browser's answer on UDP 1434.
 
 It answers SqlClient's pre-login (no encryption), signs the client in with its Kerberos ticket
 (GSSAPI, through Debian's python3-gssapi and the keytab in KRB5_KTNAME), reports the version from
 the data file, and answers "select value, comment from master.dbo.<table>" with that table's rows
-from the data file. A user the data file does not list is refused with error 18456. The data file
-(JSON, see master.json) is read anew for every sign-in and query.
+from the data file. A user the data file does not list is refused with error 18456. The browser's
+instance query (0x04, the instance name, 0) for an instance in the data file's "instances" is
+answered with that instance on port 1433; any other is not answered. The data file (JSON, see
+master.json) is read anew for every sign-in, query and instance query.
 Usage: tds_listener.py DATAFILE
 """
 import json
@@ -155,10 +158,26 @@ def serve(conn):
                 send(conn, error(208, 1, 16, "Invalid object name or statement: %s" % text) + done(0x0002))
 
 
+def browse():
+    browser = socket.socket(socket.AF_INET, socket.SOCK_DGRAM)
+    browser.bind(("", 1434))
+    while True:
+        query, client = browser.recvfrom(1024)
+        asked = query[1:].split(b"\0")[0].decode("ascii", "replace").upper()
+        data = read_data()
+        for name in data.get("instances", []) if query[:1] == b"\x04" else []:
+            if name.upper() != asked:
+                continue
+            text = "ServerName;%s;InstanceName;%s;IsClustered;No;Version;%d.%02d.%d.00;tcp;1433;;" % (
+                socket.gethostname(), name, *data["version"])
+            browser.sendto(struct.pack("<BH", 0x05, len(text)) + text.encode("ascii"), client)
+
+
 def main():
+    threading.Thread(target=browse, daemon=True).start()
     server = socket.socket()
     server.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
-    server.bind(("127.0.0.1", 1433))
+    server.bind(("", 1433))
     server.listen(8)
     while True:
         conn, _ = server.accept()
