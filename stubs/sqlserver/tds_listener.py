@@ -165,11 +165,10 @@ def browse():
         query, client = browser.recvfrom(1024)
         asked = query[1:].split(b"\0")[0].decode("ascii", "replace").upper()
         data = read_data()
-        for name in data.get("instances", []) if query[:1] == b"\x04" else []:
-            if name.upper() != asked:
-                continue
+        listed = [name for name in data.get("instances", []) if name.upper() == asked]
+        if query[:1] == b"\x04" and listed:
             text = "ServerName;%s;InstanceName;%s;IsClustered;No;Version;%d.%02d.%d.00;tcp;1433;;" % (
-                socket.gethostname(), name, *data["version"])
+                socket.gethostname(), listed[0], *data["version"])
             browser.sendto(struct.pack("<BH", 0x05, len(text)) + text.encode("ascii"), client)
 
 
