@@ -829,7 +829,7 @@ namespace Pelvevel.Diff.Collector
                         // A component whose default value is missing, or is not a string, is
                         // skipped entirely; only an empty default falls back to ComponentId and
                         // then to the key name.
-                        String nodeValueName = (String)cKey.GetValue(null);
+                        String nodeValueName = cKey.GetValue(null) as String;
                         if (nodeValueName != null)
                         {
                             string componentName = (string)cKey.GetValue("ComponentId");

@@ -42,6 +42,9 @@ namespace Pelvevel.Diff.Collector
         private bool[] itsPlugginFlagsUsingXmlWriter = null;
         private string[] itsPlugginNames = null;
         private string[] itsPlugginExceptions = null;
+        // The first add-in's index in itsPluggins: the manager's start index less the internal
+        // plugins left out.
+        private int itsExternalPluginStartIndex;
 
         /// <summary>
         /// The Validator used to validate the data returned by a Plugin 
@@ -68,8 +71,8 @@ namespace Pelvevel.Diff.Collector
 		}
 
         /// <summary>
-        /// Must be called before Load for the plugins to come from the new manager. GetDataToFile
-        /// also asks it for the external start index.
+        /// Must be called before Load for the plugins to come from the new manager. Load also
+        /// asks it for the external start index.
         /// </summary>
         public void SetPluginManager(IPluginManagement pluginMng)
         {
@@ -211,6 +214,8 @@ namespace Pelvevel.Diff.Collector
             System.Collections.ArrayList nameOfEnabledPluginsAL = new System.Collections.ArrayList();
             System.Collections.ArrayList failedPluginsExceptionAL = new System.Collections.ArrayList();	
             System.Collections.ArrayList pluginsUsingXmlWriterAL = new System.Collections.ArrayList();
+            int externalPluginStartIndex = itsPluginManagement.GetExternalPluginStartIndex();
+            itsExternalPluginStartIndex = externalPluginStartIndex;
 
             for (int i = 0; i < plugins.Length; i++)
             {
@@ -231,6 +236,10 @@ namespace Pelvevel.Diff.Collector
                     nameOfEnabledPluginsAL.Add(pluginNames[i]);
                     failedPluginsExceptionAL.Add(failedPluginsException[i]);
                     pluginsUsingXmlWriterAL.Add(pluginsUsingXmlWriter[i]);
+                }
+                else if (i < externalPluginStartIndex)
+                {
+                    itsExternalPluginStartIndex--;
                 }
             }
 
@@ -354,7 +363,7 @@ namespace Pelvevel.Diff.Collector
                 AddHeaderInfo(writer);
 
                 bool semanticCheckPluginData = Util.SpecialSettings.IsValidatePluginDataOn();
-                int externalPluginStartIndex = this.itsPluginManagement.GetExternalPluginStartIndex();
+                int externalPluginStartIndex = this.itsExternalPluginStartIndex;
 
 
                 

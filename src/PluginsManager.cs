@@ -64,12 +64,11 @@ namespace Pelvevel.Diff.Collector
 		}
 
 		/// <summary>
-		/// Returns 9, yet CreatePlugins places external add-ins from slot 11 onward (9 + 2), so
-		/// this value does not match the slot of the first add-in.
+		/// Returns 11: CreatePlugins places external add-ins from slot 11 onward (9 + 2).
 		/// </summary>
 		public int GetExternalPluginStartIndex()
 		{
-			return kNbrInternalPlugginsUsingXmlElements;
+			return kNbrInternalPlugginsUsingXmlElements + kNbrInternalPlugginsUsingXmlWriter;
 		}
 
 		/// <summary>

@@ -189,7 +189,16 @@ namespace Pelvevel.Diff.Collector
 
         private void AppendServiceDependedOn(ServiceController aService, XmlElement insertionPoint)
         {
-            ServiceController[] depSvcController = aService.ServicesDependedOn;
+            ServiceController[] depSvcController;
+            try
+            {
+                depSvcController = aService.ServicesDependedOn;
+            }
+            catch (InvalidOperationException)
+            {
+                //  Thrown if cannot get to the service's dependencies - none are written
+                return;
+            }
 
             // foundDep is set only after a name has been read, so an InvalidOperationException
             // part way through keeps the names gathered so far, and nothing is written if none

@@ -52,7 +52,7 @@ namespace Pelvevel.Diff.Collector.Tests
 				CompileAddIns(Path.Combine(pluginsFolder, "SampleAddIns.dll"));
 				File.WriteAllText(Path.Combine(pluginsFolder, "NotAnAssembly.dll"), "text");
 				using (TestMachine machine = new TestMachine())
-				using (SnapshotAPI api = new SnapshotAPI(machine, machine, Path.GetFileName(pluginsFolder), new[] { "System Files", "File" }))
+				using (SnapshotAPI api = new SnapshotAPI(machine, machine, Path.GetFileName(pluginsFolder), new[] { "System Files", "Drivers", "File" }))
 				{
 					XmlElement root = TestMachine.Load(api.TakeSnapshot(machine.SnapshotFolder)).DocumentElement;
 

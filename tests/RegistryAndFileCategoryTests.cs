@@ -169,6 +169,7 @@ namespace Pelvevel.Diff.Collector.Tests
 				RegistryKey ie7 = machine.Hklm(components + "{b}");
 				ie7.SetValue("", "Internet Explorer");
 				ie7.SetValue("Version", new byte[] { 7, 0 });
+				machine.Hklm(components + "{n}").SetValue("", 5);
 				machine.Hklm(@"SOFTWARE\Microsoft\Active Setup\MimeFeature").SetValue("text/html", "{a}");
 				machine.Hklm(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Browser Helper Objects\{c}");
 				RegistryKey helper = Registry.ClassesRoot.CreateSubKey(@"CLSID\{c}");
@@ -188,6 +189,7 @@ namespace Pelvevel.Diff.Collector.Tests
 				XmlElement ie = (XmlElement)components6.SelectSingleNode("c[@n='Installed Components']/c[@n='Internet Explorer']");
 				Assert.Equal("IE", Text(ie, "s[@n='Component Id']"));
 				Assert.Equal("6,0,2900,0, 07 00 ", Text(ie, "s[@n='Version']"));
+				Assert.Single(components6.SelectNodes("c[@n='Installed Components']/c"));
 				Assert.Equal("Internet Explorer", ((XmlElement)components6.SelectSingleNode("c[@n='Mime Mapping']/c[@n='text/html']")).GetAttribute("v"));
 				Assert.Equal(machine.Windows + @"\helper.dll", Text(components6, "c[@n='Helper Objects']/c[@n='{c}']/s[@n='Product']"));
 				Assert.Equal("research.exe", ((XmlElement)components6.SelectSingleNode("c[@n='IE Extensions']/c[@n='Research (UID: {d})']/c[@n='Exec']/f")).GetAttribute("n"));
