@@ -112,6 +112,7 @@ namespace Pelvevel.Diff.Collector
 					{
 					XmlElement categoriesParent = PluginHelper.AppendSubCategoryNode(smtpEntry.Name, iisDataNode);
 					WriteSMTPEntry(smtpEntry, categoriesParent, traceLogger);
+					smtpEntry.Dispose();
 					}
 				}
 			catch (COMException exception)
@@ -138,6 +139,7 @@ namespace Pelvevel.Diff.Collector
 					{
 					XmlElement categoriesParent = PluginHelper.AppendSubCategoryNode(ftpEntry.Name, iisDataNode);
 					WriteFTPEntry(ftpEntry, categoriesParent, traceLogger);
+					ftpEntry.Dispose();
 					}
 				}
 			catch (COMException exception)
@@ -174,6 +176,7 @@ namespace Pelvevel.Diff.Collector
 							itsLocationOfAspnet_isapi,
 							categoriesParent);
 						}
+					w3SvcEntries.Dispose();
 					}
 
 				}
@@ -325,6 +328,7 @@ namespace Pelvevel.Diff.Collector
 					{
 					WriteIISInfoEntryRecursive(childEntry, _parentCategoryDataNode, traceLogger);
 					}
+				childEntry.Dispose();
 				}
 			}
 
@@ -705,7 +709,7 @@ namespace Pelvevel.Diff.Collector
 						if ((val & IISConstants.MD_DIRBROW_LONGDATE) == IISConstants.MD_DIRBROW_LONGDATE)
 							{
 							result += "full date, ";
-							searchKeywords = searchKeywords + "MD_DIRBROW_LOADDEFAULT";
+							searchKeywords = searchKeywords + "MD_DIRBROW_LONGDATE ";
 							}
 						if ((val & IISConstants.MD_DIRBROW_LOADDEFAULT) == IISConstants.MD_DIRBROW_LOADDEFAULT)
 							{

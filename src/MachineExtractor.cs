@@ -374,9 +374,8 @@ namespace Pelvevel.Diff.Collector
                     {
                         try
                         {
-                            // There is one progress step per non-null plugin, taken before its
-                            // data is fetched. Null entries are counted by GetNumberSteps but take
-                            // no step.
+                            // There is one progress step per plugin, taken before its data is
+                            // fetched; a null entry takes its step before its error element.
                             UpdateProgressStatusForThisCategory(itsPlugginNames[i]);
                             IPluggableDataExtractor plugin = this.itsPluggins[i];
 
@@ -418,6 +417,7 @@ namespace Pelvevel.Diff.Collector
                     }// this.itsPluggins[i] != null             
                     else
                     {
+                        UpdateProgressStatusForThisCategory(itsPlugginNames[i]);
                         AppendFailedPluginLoad(writer,
                             (this.itsMsgCategoryNotInitialized + itsPlugginExceptions[i]),
                             itsPlugginNames[i],

@@ -226,11 +226,20 @@ namespace Pelvevel.Diff.Collector
 				{
 					Type inter = oneType.GetInterface("Pelvevel.Diff.PluginInterface.IPluggableDataExtractor");
 					// Abstract types cannot be instantiated, so they are skipped; CreateInstance
-					// needs a public parameterless constructor.
+					// needs a public parameterless constructor, and a type it fails for is logged
+					// while the DLL's other extractors are still loaded.
 					if (inter != null && !oneType.IsAbstract)
 					{
-						object instance = dllToProcess.CreateInstance(oneType.FullName);
-						ProcessOnePluginInstance(dll, instance, allPlugins);
+						try
+						{
+							object instance = dllToProcess.CreateInstance(oneType.FullName);
+							ProcessOnePluginInstance(dll, instance, allPlugins);
+						}
+						catch (Exception e)
+						{
+							string msg = String.Format("External plugin didn't load: {0}\r\n{1}", dll, e.ToString());
+							itsLogger.LogError(msg);
+						}
 					}
 				}
 			}

@@ -560,11 +560,9 @@ namespace Pelvevel.Diff.Collector
                                 serviceIsPresent = false;
                                 foreach (ServicesUtil.ServiceInfo serviceInfo in sqlInstancesInfo) {
                                     serviceName = serviceInfo.Name;
-                                    // Matching uses only the name suffix. For instance "SALES",
-                                    // the services "MSSQL$SALES" and "MSSQL$PRESALES" both match.
                                     // Only MSSQL$ services are passed in here, because agent
                                     // services are kept in a separate array.
-                                    if (serviceName.EndsWith(oneInstance)) { // service name ends with '$oneInstance'
+                                    if (serviceName.EndsWith("$" + oneInstance)) { // service name ends with '$oneInstance'
                                         serviceIsPresent = true;
                                         break;
                                     }

@@ -221,6 +221,13 @@ namespace Pelvevel.Diff.Collector
                 {
                     //  Thrown if cannot get to service information - NOP
                 }
+                finally
+                {
+                    foreach (ServiceController aSvc in depSvcController)
+                    {
+                        aSvc.Close();
+                    }
+                }
 
                 if (foundDep)
                 {

@@ -122,10 +122,12 @@ namespace Pelvevel.Diff.Collector
         /// </summary>
         public void Dispose()
         {
-           // A second call to Dispose would throw NullReferenceException, because the extractor
-           // has already been set to null.
-           itsExtractor.Unload();
-           itsExtractor = null;
+           // A second call finds the extractor already set to null and does nothing.
+           if (itsExtractor != null)
+           {
+               itsExtractor.Unload();
+               itsExtractor = null;
+           }
         }
     }
 }

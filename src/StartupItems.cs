@@ -184,8 +184,8 @@ namespace Pelvevel.Diff.Collector
 					}
 				}
             }
-            catch (System.Security.SecurityException se)
-            {		// cannot access Registry, catch error and print to log
+            catch (Exception se)
+            {		// cannot read the Run key or its programs, catch error and print to log
                 PluginHelper.AppendCategoryNodeWithError(kKeyStartupItems, 
 					se.Message, pStartupItemsNode);
 				traceLogger.LogError("Error: startup item: can't access registry key.\n" + se.ToString());

@@ -204,6 +204,7 @@ namespace Pelvevel.Diff.Collector
 					valueData = XmlUtil.MakeNamedStringErrorElement(valueName, e.Message);
 					result.Append(valueData);
 				}
+				hklmSysEnv.Close();
 
 				categoryNode.InnerXml = result.ToString();
 			}
@@ -215,7 +216,7 @@ namespace Pelvevel.Diff.Collector
 
 		private void AppendJavaInfo(XmlElement pNodeSysInfo)
 		{
-			RegistryKey hklmJavaSysRegKey;
+			RegistryKey hklmJavaSysRegKey = null;
 			StringBuilder result = new StringBuilder();
 			string defaultVer;		// "CurrentVersion"
 			try 
@@ -237,6 +238,8 @@ namespace Pelvevel.Diff.Collector
 			}
 			catch (Exception e)
 			{
+				if (hklmJavaSysRegKey != null)
+					hklmJavaSysRegKey.Close();
 				XmlElement subCategory1Node = PluginHelper.AppendSubCategoryNode(kCatJavaRuntime, 
 					itsAddInfoResource.GetString("PL:JreSearch"), null, pNodeSysInfo);
 				subCategory1Node.SetAttribute("error", e.Message);
@@ -261,8 +264,10 @@ namespace Pelvevel.Diff.Collector
 					{	// found different Java, print result.  Add independent error handling here
 						// A subkey without a string JavaHome value is recorded with a placeholder
 						// message rather than skipped.
-						errorMsg2 = GetStringOrNullMsgFromRegistryObject(
-							hklmJavaSysRegKey.OpenSubKey(value), "JavaHome");
+						using (RegistryKey jreKey = hklmJavaSysRegKey.OpenSubKey(value))
+						{
+							errorMsg2 = GetStringOrNullMsgFromRegistryObject(jreKey, "JavaHome");
+						}
 						result.Append( XmlUtil.MakeNamedStringElement(value,
 							FilePathInfo.ReplaceStandardPathsWithEnvVars(errorMsg2) ) );
 					}
@@ -276,6 +281,7 @@ namespace Pelvevel.Diff.Collector
 			{
 				result.Append(XmlUtil.MakeNamedStringErrorElement("JavaHome", e.Message));
 			}
+			hklmJavaSysRegKey.Close();
 
 			subCategoryNode.InnerXml = result.ToString();
 		}
@@ -288,7 +294,7 @@ namespace Pelvevel.Diff.Collector
 			XmlElement subCategoryNode1 = PluginHelper.AppendSubCategoryNode(kCatDotNetFramework, 
 							itsAddInfoResource.GetString("PL:DotNetSearch"), installed, pNodeSysInfo);
 
-			RegistryKey dotNetFramework;
+			RegistryKey dotNetFramework = null;
 			string errorMsg;
 			try 
 			{
@@ -316,6 +322,11 @@ namespace Pelvevel.Diff.Collector
 			{
 				subCategoryNode1.SetAttribute("error", e.Message);
 				return;
+			}
+			finally
+			{
+				if (dotNetFramework != null)
+					dotNetFramework.Close();
 			}
 
 			StringBuilder result = new StringBuilder();	
@@ -439,7 +450,7 @@ namespace Pelvevel.Diff.Collector
 				if ( key == null )
 				{
 					string keyDoesNotExistResourceText = itsResourceManager.GetString("SH:keyDoesNotExist");  
-					error = string.Format(keyDoesNotExistResourceText, _keyDisplayName);
+					error = string.Format(keyDoesNotExistResourceText, _subkey);
 				}
 			}
 			catch (Exception e)		// catch exceptions not handled above

@@ -85,6 +85,13 @@ namespace System.DirectoryServices
 			get { return new PropertyCollection(itsElement); }
 		}
 
+		/// <summary>
+		/// Nothing to release: the entry holds no COM object, only its element of the metabase.
+		/// </summary>
+		public void Dispose()
+		{
+		}
+
 		internal static COMException PropertyNotFound(string name)
 		{
 			return new COMException("The directory property cannot be found in the cache: " + name, kPropertyNotFound);

@@ -137,7 +137,7 @@ namespace Pelvevel.Diff.Collector.Tests
 
 				ServicesTests.AddService(machine, "MSSQL$PRESALES", 0x10, 3, null);
 				sql = TestMachine.Category(machine.TakeSnapshot(), "SQL Server");
-				Assert.Null(sql.SelectSingleNode("s[@n='SALES']"));
+				Assert.NotNull(sql.SelectSingleNode("s[@n='SALES']"));
 				Assert.NotNull(sql.SelectSingleNode("c[@n='SQLClient']"));
 				Assert.NotNull(sql.SelectSingleNode("c[@n='SALES']"));
 				Assert.Null(sql.SelectSingleNode("c[@n='MSSQLSERVER']/c[@n='Master DB']"));
