@@ -204,10 +204,8 @@ namespace Pelvevel.Diff.Collector
                 {
                     if (myRegistryKey != null)
                     {
-                        String iconObj = null;
-                        String iconName = kSubCategoryIEExtensions;
                         XmlElement browserHelperNode = PluginHelper.AppendSubCategoryNode(kSubCategoryIEExtensions,
-                            iconName, iconObj, categoryDataNode);
+                            kSubCategoryIEExtensions, null, categoryDataNode);
 
 
                         ProcessAllIEExt(myRegistryKey, browserHelperNode, traceLogger);
@@ -280,8 +278,7 @@ namespace Pelvevel.Diff.Collector
                         // appears in the snapshot.
                         if (val is String || val is Int32)
                         {
-                            String subCategoryName = settingName;
-                            PluginHelper.AppendStringData(settingName, val.ToString(), subCategoryName, node);
+                            PluginHelper.AppendStringData(settingName, val.ToString(), settingName, node);
                         }
                     }
                 }
@@ -670,11 +667,10 @@ namespace Pelvevel.Diff.Collector
                                     productName = product.Substring(delimIndex + 1);
                                 }
 
-                                string productAttributeName = kAttributeProduct;
                                 // The file name alone serves as both the node name and the Product
                                 // value; the full path goes into the file node only when the file
                                 // exists.
-                                PluginHelper.AppendStringData(productAttributeName, productName, productName, nodeToAppendTo);
+                                PluginHelper.AppendStringData(kAttributeProduct, productName, productName, nodeToAppendTo);
 
                                 if (File.Exists(product))
                                 {
@@ -739,17 +735,13 @@ namespace Pelvevel.Diff.Collector
                             if (myInstallednRegistryKey != null)
                             {
                                 String description = (String)myInstallednRegistryKey.GetValue(null);
-                                String productName = mimeValue;
                                 String productIcon = (description != null) ? description : installedStringDefault;
 
-                                XmlElement mimeKeyNode = PluginHelper.AppendSubCategoryNode(mimeValue, productName,
+                                XmlElement mimeKeyNode = PluginHelper.AppendSubCategoryNode(mimeValue, mimeValue,
                                     productIcon, mimeMappingNode);
 
                                 if (description != null)
                                 {
-                                    // This assignment is not used afterwards, since the node was
-                                    // already created with the MIME value name.
-                                    productName = description;
                                     PluginHelper.AppendStringData(kAttributeProduct, description, mimeKeyNode);
                                 }
 
@@ -758,11 +750,8 @@ namespace Pelvevel.Diff.Collector
                             }
                             else
                             {
-                                String productName = mimeValue;
-                                String productIcon = installedStringDefault;
-
-                                XmlElement mimeKeyNode = PluginHelper.AppendSubCategoryNode(mimeValue, productName,
-                                    productIcon, mimeMappingNode);
+                                PluginHelper.AppendSubCategoryNode(mimeValue, mimeValue,
+                                    installedStringDefault, mimeMappingNode);
                             }
                         }
                     }
@@ -813,8 +802,6 @@ namespace Pelvevel.Diff.Collector
         private void ProcessAllComponentKeys(RegistryKey myRegistryKey, XmlElement categoryDataNode,
             ILoggable traceLogger)
         {
-            String nodeName;
-
             // get a value array of all the values under the install components
             String[] componentSubKeyNames = myRegistryKey.GetSubKeyNames();
             foreach (string cKeyName in componentSubKeyNames)
@@ -844,14 +831,13 @@ namespace Pelvevel.Diff.Collector
                                 nodeValueName = cKeyName;
                             }
 
-                            nodeName = nodeValueName;
                             string version = GetVersion(cKey, traceLogger);
 
                             // FindOrCreate merges components that resolve to the same name into
                             // one node, and the AppendToExisting calls then add their data to it
                             // instead of making duplicates.
                             XmlElement compNode = PluginHelper.FindOrCreateSubCategory(nodeValueName,
-                                nodeName, version, categoryDataNode);
+                                nodeValueName, version, categoryDataNode);
 
                             // append other keys to the sub tree
                             if (componentName != null)

@@ -219,9 +219,7 @@ namespace Pelvevel.Diff.Collector
 					string[] allSubDirs = Directory.GetDirectories(path);
 					foreach (string childDir in allSubDirs)
 					{
-						DirectoryInfo dirInfo = new DirectoryInfo(childDir);
-						string dirName = dirInfo.Name;
-						dirInfo = null;
+						string dirName = new DirectoryInfo(childDir).Name;
 						// Child folders always recurse further, and each child node is named by
 						// its folder name alone.
 						ProcessPath(dirName, childDir, writer, collectProgramAttributes, true, collectAttributes, filter, traceLogger);

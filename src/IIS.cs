@@ -455,11 +455,10 @@ namespace Pelvevel.Diff.Collector
 		void WriteCustomErrorDescriptions(string propertyName, PropertyValueCollection allValues,
 			XmlElement _parentCategoryDataNode)
 			{
-			string propValCat = propertyName;
 			XmlElement nodeParent =
 				PluginHelper.AppendSubCategoryNode(
 					propertyName,
-					propValCat,
+					propertyName,
 					string.Empty,
 					_parentCategoryDataNode);
 
@@ -486,11 +485,10 @@ namespace Pelvevel.Diff.Collector
 		void WriteHttpErrors(string propertyName, PropertyValueCollection allValues,
 			XmlElement _parentCategoryDataNode)
 			{
-			string propValCat = propertyName;
 			XmlElement nodeParent =
 				PluginHelper.AppendSubCategoryNode(
 					propertyName,
-					propValCat,
+					propertyName,
 					string.Empty,
 					_parentCategoryDataNode);
 
@@ -518,11 +516,10 @@ namespace Pelvevel.Diff.Collector
 		void WriteHttpCustomHeaders(string propertyName, PropertyValueCollection allValues,
 			XmlElement _parentCategoryDataNode)
 			{
-			string propValCat = propertyName;
 			XmlElement nodeParent =
 				PluginHelper.AppendSubCategoryNode(
 					propertyName,
-					propValCat,
+					propertyName,
 					string.Empty,
 					_parentCategoryDataNode);
 
@@ -545,11 +542,10 @@ namespace Pelvevel.Diff.Collector
 		void WriteScriptMaps(string propertyName, PropertyValueCollection allValues,
 			XmlElement _parentCategoryDataNode)
 			{
-			string propValCat = propertyName;
 			XmlElement nodeParent =
 				PluginHelper.AppendSubCategoryNode(
 					propertyName,
-					propValCat,
+					propertyName,
 					string.Empty,
 					_parentCategoryDataNode);
 
@@ -597,7 +593,6 @@ namespace Pelvevel.Diff.Collector
 			PropertyValueCollection allValues,
 			XmlElement _parentCategoryDataNode)
 			{
-			string propCat = propertyName;
 			String propVal = string.Empty;
 
 			for (int i = 0; i < allValues.Count; i++)
@@ -608,7 +603,7 @@ namespace Pelvevel.Diff.Collector
 					propVal += tmp + " ";
 					}
 				}
-			PluginHelper.AppendStringData(propertyName, propVal, propCat, _parentCategoryDataNode);
+			PluginHelper.AppendStringData(propertyName, propVal, propertyName, _parentCategoryDataNode);
 			}
 
 		void WriteIISPropertySingleValue(
@@ -923,12 +918,11 @@ namespace Pelvevel.Diff.Collector
 			if (itsLocationOfAspnet_isapi.Length > 0)
 				{
 				int dllLocPos = result.IndexOf(itsLocationOfAspnet_isapi);
-				string standard_Name_asp_net_isapi = kNameForAspnet_isapi;
 				if (dllLocPos >= 0)
 					{
 					result =
 						result.Substring(0, dllLocPos)
-						+ standard_Name_asp_net_isapi
+						+ kNameForAspnet_isapi
 						+ result.Substring(dllLocPos + itsLocationOfAspnet_isapi.Length,
 						result.Length - (dllLocPos + itsLocationOfAspnet_isapi.Length));
 					}

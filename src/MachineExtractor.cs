@@ -457,11 +457,11 @@ namespace Pelvevel.Diff.Collector
              {
                  // The fragment holds just this category element, so fragment.OuterXml is exactly
                  // the category that gets validated.
-                 XmlElement appendedXmlElement = (XmlElement)fragment.AppendChild(categoryNode);                          
+                 fragment.AppendChild(categoryNode);
                  // Plugin Progress Status object will be used for updating this 
                  // that happens on a lower level, at the level of the Data Collection.
                  plugin.GetData(
-                     appendedXmlElement
+                     categoryNode
                      , this
                      , this.itsLogger);
 

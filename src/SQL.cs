@@ -113,9 +113,7 @@ namespace Pelvevel.Diff.Collector
             // if the instance is the default instance, connect to (local)
             if (serverInstance == null) connString = "data source=(local);integrated security=SSPI;";
             else {
-                string machineName = Environment.MachineName;
-
-                connString = String.Format("data source={0}\\{1};integrated security=SSPI;", machineName, serverInstance);
+                connString = String.Format("data source={0}\\{1};integrated security=SSPI;", Environment.MachineName, serverInstance);
             }
 
             // The using block closes the connection on every path, including the early return
@@ -163,9 +161,8 @@ namespace Pelvevel.Diff.Collector
                     // Each row is stored under its comment text, and the numeric value is written
                     // as text. A null comment column would make GetString throw.
                     string key = reader.GetString(1);
-                    string name = key;
 
-                    PluginHelper.AppendStringData(key, reader.GetInt32(0).ToString(), name, nodeToAppendTo);
+                    PluginHelper.AppendStringData(key, reader.GetInt32(0).ToString(), key, nodeToAppendTo);
                 }
             }
         }
@@ -518,8 +515,6 @@ namespace Pelvevel.Diff.Collector
             // directly, as the DB-Lib, ConnectTo and SQLServerAgent lookups do.
             if (key != null) {
                 object val = key.GetValue(name);
-                // The value name is passed again as the search-term argument.
-                string val2 = name;
 
                 if (val != null) {
                     // A REG_MULTI_SZ value comes back as string[]. Other kinds, such as DWORD or
@@ -528,10 +523,10 @@ namespace Pelvevel.Diff.Collector
                     if (val.GetType().IsAssignableFrom(typeof(string[]))) { // then multi-string
                         string[] asMulti = (string []) val;
                         // must declare as string array; avoids the overload that recognizes 'multiString' as 'single string'
-                        PluginHelper.AppendListData(name, asMulti, val2, nodeToAppendTo);
+                        PluginHelper.AppendListData(name, asMulti, name, nodeToAppendTo);
                     }
                     // note: appending empty string if necessary
-                    else PluginHelper.AppendStringData(name, val.ToString(), val2, nodeToAppendTo); // single string
+                    else PluginHelper.AppendStringData(name, val.ToString(), name, nodeToAppendTo); // single string
                 }
             }
         }
@@ -729,13 +724,11 @@ namespace Pelvevel.Diff.Collector
                         // A named instance alone is enough to mark the server as installed, even
                         // with no default MSSQLSERVER service.
                         sqlIsInstalled = true;
-                        ServicesUtil.ServiceInfo i2 = new ServicesUtil.ServiceInfo(srvc.Status.ToString(), srvc.DisplayName, srvc.ServiceName, traceLogger);    
-                        sqlSrvInstances.Add(i2);
+                        sqlSrvInstances.Add(new ServicesUtil.ServiceInfo(srvc.Status.ToString(), srvc.DisplayName, srvc.ServiceName, traceLogger));
                     }
                 }
                 else if (srvc.ServiceName.StartsWith("SQLAgent$"))  {
-                    ServicesUtil.ServiceInfo i2 = new ServicesUtil.ServiceInfo(srvc.Status.ToString(), srvc.DisplayName, srvc.ServiceName, traceLogger);    
-                    sqlAgentInstances.Add(i2);
+                    sqlAgentInstances.Add(new ServicesUtil.ServiceInfo(srvc.Status.ToString(), srvc.DisplayName, srvc.ServiceName, traceLogger));
                 }
             }
     

@@ -210,7 +210,6 @@ namespace Pelvevel.Diff.Collector
 						bool               isLogError;
 						XmlElement         appElement;
 						string             errorMsg  = string.Empty;
-						string             appName;
 
 						isLogError = false;
 						
@@ -239,8 +238,7 @@ namespace Pelvevel.Diff.Collector
 						// node.
 						if (!isLogError)
 						{
-							appName = valueName;
-							appElement = PluginHelper.AppendSubCategoryNode(valueName, appName, null, runAtStartupDataNode);
+							appElement = PluginHelper.AppendSubCategoryNode(valueName, valueName, null, runAtStartupDataNode);
 
 							PluginHelperFileNodes.AppendEnvVarProgramFileNodeWithVersion(exeName, appElement, traceLogger);
 						}

@@ -107,13 +107,12 @@ namespace Pelvevel.Diff.Collector
 						object  irp_mj_create = hklmPath.GetValue( "ObCaseInsensitive" );
 						if ( irp_mj_create != null )
 						{
-							string sCaseBasedName = "ObCaseInsensitive";
 							// Only DWORD values are recorded. Any other type, or a missing value,
 							// adds nothing.
 							if (irp_mj_create is int)
 							{
 								PluginHelper.AppendStringData(kFileSystemCaseSensitivity, ((int)irp_mj_create).ToString(), 
-									sCaseBasedName, catElement);
+									"ObCaseInsensitive", catElement);
 							}
 						}
 					}
@@ -230,8 +229,7 @@ namespace Pelvevel.Diff.Collector
 				defaultVer = hklmJavaSysRegKey.GetValue("CurrentVersion") as string;
 				if (defaultVer == null)
 				{
-					string errorNoDefaultJre = "Java Default Version key missing";
-					throw new Exception(errorNoDefaultJre);
+					throw new Exception("Java Default Version key missing");
 				}
 				
 				result.Append(XmlUtil.MakeNamedStringElement("CurrentVersion", defaultVer));
@@ -248,9 +246,8 @@ namespace Pelvevel.Diff.Collector
 			
 			// The default version becomes the category's value, and each registered JRE subkey is
 			// listed with its JavaHome path.
-			string cat = defaultVer;
 			XmlElement subCategoryNode = PluginHelper.AppendSubCategoryNode(kCatJavaRuntime, 
-							itsAddInfoResource.GetString("PL:JreSearch"), cat, pNodeSysInfo);
+							itsAddInfoResource.GetString("PL:JreSearch"), defaultVer, pNodeSysInfo);
 
 			try 
 			{

@@ -215,10 +215,9 @@ namespace Pelvevel.Diff.Collector.TestPlugin
 
 			public void GenerateDataThatNeedsToBeEncoded()
 			{
-                XmlElement pluginStartNode = itsPluginStartNode;
 				// The subcategory node is appended under the start node, and the string data goes
 				// inside it.
-				XmlElement subCatNode = PluginHelper.AppendSubCategoryNode("subCat", pluginStartNode);
+				XmlElement subCatNode = PluginHelper.AppendSubCategoryNode("subCat", itsPluginStartNode);
 				PluginHelper.AppendStringData("EscapedData", kTestTextToEscape, subCatNode);
 			}
 			public void GenerateDataAndCallbackProgress()
