@@ -627,12 +627,12 @@ namespace Pelvevel.Diff.Collector
                 // the reads return 8192, 8192 and 3616. An empty file reads 0 and writes nothing.
                 do
                 {
-                    nbrRead = inputTxtReader.Read(holder, 0, 8192);
+                    nbrRead = inputTxtReader.Read(holder, 0, holder.Length);
 
                     // WriteRaw copies the text unescaped and unchecked, so the fragment must
                     // already be well-formed for the snapshot to stay valid XML.
                     writer.WriteRaw(holder, 0, nbrRead);
-                } while (nbrRead == 8192);
+                } while (nbrRead == holder.Length);
             }
             finally
             {

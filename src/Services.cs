@@ -105,7 +105,7 @@ namespace Pelvevel.Diff.Collector
             foreach (ServiceController aService in theServices)
             {
                 // Get service data to add to node
-                string aServiceStatus = ((System.ServiceProcess.ServiceControllerStatus)aService.Status).ToString();
+                string aServiceStatus = aService.Status.ToString();
                 string serviceDisplayName = aService.DisplayName;
                 string serviceName = aService.ServiceName;
                 string productNodeName;
@@ -247,32 +247,32 @@ namespace Pelvevel.Diff.Collector
         {
             String theData = "";
 
-            if ((int)(servType & ServiceType.Adapter) != 0)
+            if ((servType & ServiceType.Adapter) != 0)
             {
                 theData = theData + "Adapter ";
             }
 
-            if ((int)(servType & ServiceType.FileSystemDriver) != 0)
+            if ((servType & ServiceType.FileSystemDriver) != 0)
             {
                 theData = theData + "FileSystemDriver ";
             }
-            if ((int)(servType & ServiceType.KernelDriver) != 0)
+            if ((servType & ServiceType.KernelDriver) != 0)
             {
                 theData = theData + "KernelDriver ";
             }
-            if ((int)(servType & ServiceType.RecognizerDriver) != 0)
+            if ((servType & ServiceType.RecognizerDriver) != 0)
             {
                 theData = theData + "RecognizerDriver ";
             }
-            if ((int)(servType & ServiceType.InteractiveProcess) != 0)
+            if ((servType & ServiceType.InteractiveProcess) != 0)
             {
                 theData = theData + "InteractiveProcess ";
             }
-            if ((int)(servType & ServiceType.Win32OwnProcess) != 0)
+            if ((servType & ServiceType.Win32OwnProcess) != 0)
             {
                 theData = theData + "Win32OwnProcess ";
             }
-            if ((int)(servType & ServiceType.Win32ShareProcess) != 0)
+            if ((servType & ServiceType.Win32ShareProcess) != 0)
             {
                 theData = theData + "Win32ShareProcess ";
             }

@@ -111,7 +111,7 @@ namespace Pelvevel.Diff.Collector
 							// adds nothing.
 							if (irp_mj_create is int)
 							{
-								PluginHelper.AppendStringData(kFileSystemCaseSensitivity, ((int)irp_mj_create).ToString(), 
+								PluginHelper.AppendStringData(kFileSystemCaseSensitivity, irp_mj_create.ToString(), 
 									"ObCaseInsensitive", catElement);
 							}
 						}
