@@ -204,11 +204,11 @@ namespace Pelvevel.Diff.Collector
                 {
                     if (myRegistryKey != null)
                     {
-                        XmlElement browserHelperNode = PluginHelper.AppendSubCategoryNode(kSubCategoryIEExtensions,
+                        XmlElement extensionsNode = PluginHelper.AppendSubCategoryNode(kSubCategoryIEExtensions,
                             kSubCategoryIEExtensions, null, categoryDataNode);
 
 
-                        ProcessAllIEExt(myRegistryKey, browserHelperNode, traceLogger);
+                        ProcessAllIEExt(myRegistryKey, extensionsNode, traceLogger);
                     }
                 }
 
@@ -230,10 +230,10 @@ namespace Pelvevel.Diff.Collector
                 {
                     if (myRegistryKey != null)
                     {
-                        XmlElement browserHelperNode = PluginHelper.AppendSubCategoryNode(kSubCategoryIESettings,
+                        XmlElement settingsNode = PluginHelper.AppendSubCategoryNode(kSubCategoryIESettings,
                             categoryDataNode);
 
-                        ProcessAllIEUserSettingsKey(myRegistryKey, browserHelperNode, traceLogger);
+                        ProcessAllIEUserSettingsKey(myRegistryKey, settingsNode, traceLogger);
                     }
                     else 
                     {
@@ -305,7 +305,7 @@ namespace Pelvevel.Diff.Collector
 
                 // A node is added for every helper object key even when its CLSID cannot be
                 // resolved, so the key name itself always reaches the snapshot.
-                XmlElement mimeKeyNode = PluginHelper.AppendSubCategoryNode(name, nodeName, missingIconObj,
+                XmlElement helperNode = PluginHelper.AppendSubCategoryNode(name, nodeName, missingIconObj,
                     parentNode);
 
                 // open CLSID
@@ -327,7 +327,7 @@ namespace Pelvevel.Diff.Collector
                             nodeName = className;
 
                             XmlElement classNameNode = PluginHelper.AppendSubCategoryNode(className, nodeName, missingIconObj,
-                                mimeKeyNode);
+                                helperNode);
 
                             // find product name (no uniform way to find this in BHO
                             String product = null;
@@ -365,7 +365,7 @@ namespace Pelvevel.Diff.Collector
                                     // as plain text, so a missing file remains visible in the
                                     // snapshot.
                                     PluginHelper.AppendStringData(kAttributeProduct, product,
-                                        nodeName, mimeKeyNode);
+                                        nodeName, helperNode);
                                 }
                             }
                         }
@@ -728,13 +728,13 @@ namespace Pelvevel.Diff.Collector
                         // branch.
                         String classKey = valuePathString.Substring(0, closeBracket + 1);
 
-                        using (RegistryKey myInstallednRegistryKey = 
+                        using (RegistryKey componentKey = 
                             Registry.LocalMachine.OpenSubKey(
                                 @"SOFTWARE\Microsoft\Active Setup\Installed Components\" + classKey))
                         {
-                            if (myInstallednRegistryKey != null)
+                            if (componentKey != null)
                             {
-                                String description = (String)myInstallednRegistryKey.GetValue(null);
+                                String description = (String)componentKey.GetValue(null);
                                 String productIcon = (description != null) ? description : installedStringDefault;
 
                                 XmlElement mimeKeyNode = PluginHelper.AppendSubCategoryNode(mimeValue, mimeValue,
@@ -746,7 +746,7 @@ namespace Pelvevel.Diff.Collector
                                 }
 
                                 PluginHelper.AppendStringData(kAttributeVersion,
-                                    GetVersion(myInstallednRegistryKey, traceLogger), mimeKeyNode);
+                                    GetVersion(componentKey, traceLogger), mimeKeyNode);
                             }
                             else
                             {

@@ -118,10 +118,10 @@ namespace Pelvevel.Diff.Collector
 
             // The using block closes the connection on every path, including the early return
             // after a login failure.
-            using (SqlConnection virtualSrv = new SqlConnection(connString))
+            using (SqlConnection connection = new SqlConnection(connString))
             {
                 try {
-                    virtualSrv.Open();
+                    connection.Open();
                 }
                 catch (SqlException x) {
                     // A login failure is written into the snapshot as an Error entry and
@@ -134,13 +134,13 @@ namespace Pelvevel.Diff.Collector
                 }
                 // The version is read only after Open succeeds, since ServerVersion requires an
                 // open connection.
-                PluginHelper.AppendStringData("ServerVersion", virtualSrv.ServerVersion, myNode);
+                PluginHelper.AppendStringData("ServerVersion", connection.ServerVersion, myNode);
 
                 XmlElement  subNode = PluginHelper.AppendSubCategoryNode("syscurconfigs", myNode);
-                ReadMasterTableValueAndComments("syscurconfigs", virtualSrv, subNode);
+                ReadMasterTableValueAndComments("syscurconfigs", connection, subNode);
 
                 subNode = PluginHelper.AppendSubCategoryNode("sysconfigures", myNode);
-                ReadMasterTableValueAndComments("sysconfigures", virtualSrv, subNode);
+                ReadMasterTableValueAndComments("sysconfigures", connection, subNode);
             }
         }
 
@@ -188,11 +188,11 @@ namespace Pelvevel.Diff.Collector
         // Handles SQL Client keys.
         private void ProcessSQLClientKeys(XmlElement baseDataNode, ILoggable traceLogger)
         {
-            const string kSQLClient2   = "SQLClient"; // the class name overlaps with the registry key name
+            const string kSubCatSQLClient = "SQLClient";
 
             // The subcategory is added even when the client key is missing, so the snapshot always
             // has an SQLClient node.
-            XmlElement mySqlDataNode   = PluginHelper.AppendSubCategoryNode(kSQLClient2, kSQLClient2, null, baseDataNode);
+            XmlElement mySqlDataNode   = PluginHelper.AppendSubCategoryNode(kSubCatSQLClient, kSubCatSQLClient, null, baseDataNode);
 
             try {
                 using (RegistryKey   key          = Registry.LocalMachine.OpenSubKey(kKeySQLClient))
@@ -258,12 +258,12 @@ namespace Pelvevel.Diff.Collector
                         // InstalledInstances is expected to be REG_MULTI_SZ. A value of another
                         // type makes this cast throw InvalidCastException, which the
                         // SecurityException handler does not catch.
-                        string[]   sqlExpressInstances = (string[]) key.GetValue("InstalledInstances");
-                        if (sqlExpressInstances != null)
+                        string[]   installedInstances = (string[]) key.GetValue("InstalledInstances");
+                        if (installedInstances != null)
                         {
                             // for each instance MSSQL$xxx...
                             bool  skipDefaultInstance;
-                            foreach (string oneInstance in sqlExpressInstances)
+                            foreach (string oneInstance in installedInstances)
                             {
                                 // The default instance is handled from the MSSQLServer registry
                                 // root, and the express instance by ProcessSQLExpress. Processing
@@ -432,10 +432,10 @@ namespace Pelvevel.Diff.Collector
                                             "DownloadedMaxRows", "ErrorLoggingLevel", "JobHistoryMaxRows", 
                                             "JobHistoryMaxRowsPerJob", "MsxServerName", "NonAlertableErrors"
                 };
-                foreach (string key2 in stringsToCollect) {
+                foreach (string valueName in stringsToCollect) {
                     // key may be null here. ProcessOneStringValue accepts null and writes nothing
                     // for it.
-                    ProcessOneStringValue(key, key2, mySqlDataNode);
+                    ProcessOneStringValue(key, valueName, mySqlDataNode);
                 }
             }
         }
@@ -540,13 +540,13 @@ namespace Pelvevel.Diff.Collector
             {
                 if (key != null)
                 {
-                    string[]   sqlExpressInstances = (string[]) key.GetValue("InstalledInstances");
-                    if (sqlExpressInstances != null)
+                    string[]   installedInstances = (string[]) key.GetValue("InstalledInstances");
+                    if (installedInstances != null)
                     {
                         // for each instance MSSQL$xxx...
                         bool       serviceIsPresent;
                         string     serviceName, msgFmt, msg;
-                        foreach (string oneInstance in sqlExpressInstances)
+                        foreach (string oneInstance in installedInstances)
                         {
                             // The default and express instances are skipped because they are never
                             // in sqlInstancesInfo, and checking them would always report a missing
@@ -746,10 +746,10 @@ namespace Pelvevel.Diff.Collector
         private bool               itsFlagSQLServerInstalled;
         private bool               itsFlagSqlExpressInstalled;
         /// <summary>
-        /// This maps service name to status text, for example "MSSQL$SALES" to "Stopped". It holds
-        /// non-running services too, despite its name.
+        /// This maps service name to status text, for example "MSSQL$SALES" to "Stopped", for
+        /// running and non-running services alike.
         /// </summary>
-        private StringDictionary   itsSQLServicesRunning = new StringDictionary();
+        private StringDictionary   itsSQLServicesStatus = new StringDictionary();
 
 
         public SQLState(bool                              sqlSrvInstalled, 
@@ -764,7 +764,7 @@ namespace Pelvevel.Diff.Collector
             // master database is queried.
             if (sqlSrvInstalled) {
                 // can either be a running or non-running service
-                if (primarySqlInstance != null) itsSQLServicesRunning.Add(primarySqlInstance.Name, primarySqlInstance.Status);
+                if (primarySqlInstance != null) itsSQLServicesStatus.Add(primarySqlInstance.Name, primarySqlInstance.Status);
                 // otherSqlInstances must be non-null here. GetInstallAndState always sets it to an
                 // array, which may be empty.
                 for (int i = 0; i < otherSqlInstances.Length; i++) {
@@ -772,7 +772,7 @@ namespace Pelvevel.Diff.Collector
                     // looks up "MSSQL$" plus the instance name, so these keys must keep that
                     // prefix. StringDictionary keys are case-insensitive. Add throws on a
                     // duplicate key, which service names from one enumeration will not produce.
-                    itsSQLServicesRunning.Add(otherSqlInstances[i].Name, otherSqlInstances[i].Status);
+                    itsSQLServicesStatus.Add(otherSqlInstances[i].Name, otherSqlInstances[i].Status);
                 }
             }
     
@@ -794,7 +794,7 @@ namespace Pelvevel.Diff.Collector
 
         public StringDictionary SQLServicesStatus
         {
-            get { return itsSQLServicesRunning; }
+            get { return itsSQLServicesStatus; }
         }
     }
 }

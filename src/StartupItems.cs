@@ -58,7 +58,7 @@ namespace Pelvevel.Diff.Collector
         {
             ProcessIniFile(pIniFilename, pParentNode, pLog);
         }
-        #region private methods for registry plugin
+        #region private methods
         private void ProcessIniFile(string pIniFilename, XmlElement runAtStartupDataNode,
 										ILoggable pLog)
         {
@@ -166,17 +166,17 @@ namespace Pelvevel.Diff.Collector
             {
                 // The display path is fixed to HKLM, so the node name stays the same whether or
                 // not the key opens.
-                using (RegistryKey hklm = Registry.LocalMachine.OpenSubKey(kKeyStartupItems))
+                using (RegistryKey runKey = Registry.LocalMachine.OpenSubKey(kKeyStartupItems))
 				{
 					XmlElement runAtStartupDataNode = PluginHelper.AppendSubCategoryNode(
 																	@"HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Run",
 																	pStartupItemsNode);
 					// If the Run key is missing, the node is kept and given a key-does-not-exist
 					// error attribute.
-					if (hklm != null) 
+					if (runKey != null) 
 					{
-						ProcessAllStartupItems(hklm, runAtStartupDataNode, traceLogger);
-						hklm.Close();
+						ProcessAllStartupItems(runKey, runAtStartupDataNode, traceLogger);
+						runKey.Close();
 					}
 					else
 					{

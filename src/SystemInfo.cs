@@ -104,14 +104,14 @@ namespace Pelvevel.Diff.Collector
 				{
 					if ( hklmPath != null )
 					{
-						object  irp_mj_create = hklmPath.GetValue( "ObCaseInsensitive" );
-						if ( irp_mj_create != null )
+						object  caseInsensitive = hklmPath.GetValue( "ObCaseInsensitive" );
+						if ( caseInsensitive != null )
 						{
 							// Only DWORD values are recorded. Any other type, or a missing value,
 							// adds nothing.
-							if (irp_mj_create is int)
+							if (caseInsensitive is int)
 							{
-								PluginHelper.AppendStringData(kFileSystemCaseSensitivity, irp_mj_create.ToString(), 
+								PluginHelper.AppendStringData(kFileSystemCaseSensitivity, caseInsensitive.ToString(), 
 									"ObCaseInsensitive", catElement);
 							}
 						}
@@ -238,9 +238,9 @@ namespace Pelvevel.Diff.Collector
 			{
 				if (hklmJavaSysRegKey != null)
 					hklmJavaSysRegKey.Close();
-				XmlElement subCategory1Node = PluginHelper.AppendSubCategoryNode(kCatJavaRuntime, 
+				XmlElement errorNode = PluginHelper.AppendSubCategoryNode(kCatJavaRuntime, 
 					itsAddInfoResource.GetString("PL:JreSearch"), null, pNodeSysInfo);
-				subCategory1Node.SetAttribute("error", e.Message);
+				errorNode.SetAttribute("error", e.Message);
 				return;
 			}
 			
@@ -254,7 +254,7 @@ namespace Pelvevel.Diff.Collector
 				string[] values;
 				// collect the JREs registered on the system
 				values = hklmJavaSysRegKey.GetSubKeyNames();
-				string errorMsg2;
+				string javaHome;
 				foreach (string value in values)
 				{
 					try 
@@ -263,10 +263,10 @@ namespace Pelvevel.Diff.Collector
 						// message rather than skipped.
 						using (RegistryKey jreKey = hklmJavaSysRegKey.OpenSubKey(value))
 						{
-							errorMsg2 = GetStringOrNullMsgFromRegistryObject(jreKey, "JavaHome");
+							javaHome = GetStringOrNullMsgFromRegistryObject(jreKey, "JavaHome");
 						}
 						result.Append( XmlUtil.MakeNamedStringElement(value,
-							FilePathInfo.ReplaceStandardPathsWithEnvVars(errorMsg2) ) );
+							FilePathInfo.ReplaceStandardPathsWithEnvVars(javaHome) ) );
 					}
 					catch(Exception e)
 					{
@@ -288,7 +288,7 @@ namespace Pelvevel.Diff.Collector
 			string version;
 
 			string installed = itsSharedResource.GetString("SH:installed");
-			XmlElement subCategoryNode1 = PluginHelper.AppendSubCategoryNode(kCatDotNetFramework, 
+			XmlElement subCategoryNode = PluginHelper.AppendSubCategoryNode(kCatDotNetFramework, 
 							itsAddInfoResource.GetString("PL:DotNetSearch"), installed, pNodeSysInfo);
 
 			RegistryKey dotNetFramework = null;
@@ -301,7 +301,7 @@ namespace Pelvevel.Diff.Collector
 				if (dotNetFramework == null)
 				{	// no longer fail as a key error;
 					// remove the section so .NET framework isn't reported
-					pNodeSysInfo.RemoveChild(subCategoryNode1);
+					pNodeSysInfo.RemoveChild(subCategoryNode);
 					return;
 				}
 
@@ -311,13 +311,13 @@ namespace Pelvevel.Diff.Collector
 				{
 					errorMsg = GetStringOrNullMsgFromRegistryObject(
 						dotNetFramework, "InstallRoot");
-					subCategoryNode1.InnerXml = XmlUtil.MakeNamedStringErrorElement("InstallRoot", errorMsg);
+					subCategoryNode.InnerXml = XmlUtil.MakeNamedStringErrorElement("InstallRoot", errorMsg);
 					return;
 				}
 			}
 			catch (Exception e)		// print out exception message and skip this section
 			{
-				subCategoryNode1.SetAttribute("error", e.Message);
+				subCategoryNode.SetAttribute("error", e.Message);
 				return;
 			}
 			finally
@@ -356,7 +356,7 @@ namespace Pelvevel.Diff.Collector
 				result.Append(XmlUtil.MakeNamedStringErrorElement("VersionInfo", e.Message));
 			}
 
-			subCategoryNode1.InnerXml = result.ToString();
+			subCategoryNode.InnerXml = result.ToString();
 		}
 
 		private static string GetStringOrNullMsgFromRegistryObject(RegistryKey key, string name)
@@ -459,12 +459,12 @@ namespace Pelvevel.Diff.Collector
 			if ( error != null )
 			{
 				// For example, subkey @"A\B\C" gives "C".
-				string key2 = _subkey.Substring( _subkey.LastIndexOf( @"\" ) + 1 );
+				string lastKeyName = _subkey.Substring( _subkey.LastIndexOf( @"\" ) + 1 );
 				string finalKeyWithTrailPath;
 				if (_keyDisplayName.Length > 0)
-					finalKeyWithTrailPath = _keyDisplayName + @"\" + key2;
+					finalKeyWithTrailPath = _keyDisplayName + @"\" + lastKeyName;
 				else 
-					finalKeyWithTrailPath = key2;
+					finalKeyWithTrailPath = lastKeyName;
 				return XmlUtil.MakeNamedStringErrorElement(finalKeyWithTrailPath, error);
 			}
 
