@@ -173,9 +173,9 @@ namespace Pelvevel.Diff.Collector
 				if (hklmSysEnv == null)
 				{
 					string format = itsSharedResource.GetString("SH:keyDoesNotExist");
-					string keyName = string.Format(format, kKeySystemEnv);
+					string errorMessage = string.Format(format, kKeySystemEnv);
 
-					categoryNode.SetAttribute("error", keyName);
+					categoryNode.SetAttribute("error", errorMessage);
 					return;
 				}
 
